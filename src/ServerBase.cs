@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.IO;
 using System.Reflection;
+using System.Security;
  
 namespace CRPluginWorker 
 {
@@ -102,20 +103,20 @@ namespace CRPluginWorker
 			string _strRetVal = "";
 			try
 			{
-			// Values are added without escaping; a report file name containing markup characters
-			// would corrupt the list.
+			// Values are escaped as XML text, so a report file name containing markup characters
+			// does not corrupt the list.
 			_strRetVal += "<reportinfo>";
 			_strRetVal += "<id>";
-			_strRetVal += p_strId;
+			_strRetVal += SecurityElement.Escape(p_strId);
 			_strRetVal += "</id>";
 			_strRetVal += "<originalName>";
-			_strRetVal += p_strName;
+			_strRetVal += SecurityElement.Escape(p_strName);
 			_strRetVal += "</originalName>";
 			_strRetVal += "<title>";
-			_strRetVal += p_strTitle;
+			_strRetVal += SecurityElement.Escape(p_strTitle);
 			_strRetVal += "</title>";
 			_strRetVal += "<additional-info>";
-			_strRetVal += p_strAddtlInfo;
+			_strRetVal += SecurityElement.Escape(p_strAddtlInfo);
 			_strRetVal += "</additional-info>";
 			_strRetVal += "</reportinfo>";
 			} // try

@@ -112,6 +112,22 @@ namespace CRPluginWorkerTests
 		}
 
 		[Fact]
+		public void ReportListStaysXmlForAFileNameHoldingAnAmpersand()
+		{
+			File.WriteAllText(Path.Combine(m_strReports, "P&L.rpt"), "pl");
+			initialize();
+			string _strOutputFile, _strError;
+			XmlDocument _doc = new XmlDocument();
+
+			_doc.LoadXml("<list>" + m_worker.PopulateReportList(out _strError) + "</list>");
+			string _strId = _doc.SelectSingleNode("/list/reportinfo/id").InnerText;
+
+			Assert.Equal(0, m_worker.RunExternalReport(_strId, 0, "", out _strOutputFile,
+				out _strError));
+			Assert.Equal("pl", File.ReadAllText(_strOutputFile));
+		}
+
+		[Fact]
 		public void ConfigReadKeepsOnlyValidLocalFolders()
 		{
 			string _strError;
