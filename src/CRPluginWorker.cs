@@ -119,7 +119,7 @@ namespace CRPluginWorker
 			}
 
 			public short RunExternalReport(string p_strId,
-				int p_strOutputTypeId, string p_strProject, out string p_strOutputFile,
+				int p_iOutputTypeId, string p_strProject, out string p_strOutputFile,
 				out string p_strError)
 			{
 				short _retVal = (short) ReportStatus.failed;
@@ -130,8 +130,7 @@ namespace CRPluginWorker
 				try
 				{
 					// Values outside the enum are cast without a check and are not rejected here.
-					ReportOutputFormat _rof = (ReportOutputFormat)
-						Convert.ToInt32( p_strOutputTypeId);
+					ReportOutputFormat _rof = (ReportOutputFormat) p_iOutputTypeId;
             				
 
 					if (_rof == ReportOutputFormat.rofNotSet)					
