@@ -108,7 +108,7 @@ namespace CRPluginWorker
 				string _strRetVal = "";
 				try
 				{
-					_strRetVal += SetReportFormatType("1", "Crystal App");
+					_strRetVal += buildReportFormatType("1", "Crystal App");
 				}
 				catch (Exception )
 				{
@@ -208,7 +208,7 @@ namespace CRPluginWorker
 				return _retVal;
 			} // getServerFromReportId
 
-			private static string SetReportFormatType(string id, string desc)
+			private static string buildReportFormatType(string id, string desc)
 			{
 				// Values are inserted without escaping, so they must not contain XML markup
 				// characters.
