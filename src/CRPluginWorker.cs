@@ -108,7 +108,8 @@ namespace CRPluginWorker
 				string _strRetVal = "";
 				try
 				{
-					_strRetVal += buildReportFormatType("1", "Crystal App");
+					_strRetVal += buildReportFormatType(
+						((int) ReportOutputFormat.rofCrystalApp).ToString(), "Crystal App");
 				}
 				catch (Exception )
 				{
