@@ -248,8 +248,7 @@ namespace CRPluginWorker
 			string _strId = "";
 			try
 			{
-				string _strReportId = decompileReportId(p_strReportId,
-					out _strId);
+				decompileReportId(p_strReportId, out _strId);
 			} // try
 			catch (Exception )
 			{}
