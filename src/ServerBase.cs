@@ -73,7 +73,7 @@ namespace CRPluginWorker
 			   Path.GetFileName(p_strReport);
 		} // buildReportId
 
-		protected string decompileReportId(string p_strReport,
+		protected string parseReportId(string p_strReport,
 			out string p_strServerId)
 		{
 			string _strRetVal = "";
@@ -95,7 +95,7 @@ namespace CRPluginWorker
 			catch (Exception )
 			{}
 			return _strRetVal;
-		} // decompileReportId
+		} // parseReportId
 
 		protected string buildReportInfoObject(
 		string p_strId, string p_strName, string p_strTitle, string p_strAddtlInfo)
@@ -210,7 +210,7 @@ namespace CRPluginWorker
 			try
 			{
 				string _strId = "";
-				string _strReportId = decompileReportId(p_strReportId,
+				string _strReportId = parseReportId(p_strReportId,
 					out _strId);
 
 				string _strPath = Path.Combine(getAddress(),
@@ -248,7 +248,7 @@ namespace CRPluginWorker
 			string _strId = "";
 			try
 			{
-				decompileReportId(p_strReportId, out _strId);
+				parseReportId(p_strReportId, out _strId);
 			} // try
 			catch (Exception )
 			{}
